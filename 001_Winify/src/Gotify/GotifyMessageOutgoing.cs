@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Winify.IO;
 using Winify.Properties;
 
 namespace Winify.Gotify

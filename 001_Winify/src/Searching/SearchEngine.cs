@@ -1,10 +1,11 @@
 using HtmlAgilityPack;
 using ImageMagick;
 using Lucene.Net.Analysis;
+using Lucene.Net.Analysis.Core;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
 using Lucene.Net.Util;
@@ -31,6 +32,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Winify.Gotify;
+using Winify.Utilities;
 using Toasts;
 using System.ComponentModel;
 using System.Collections.Immutable;
@@ -109,14 +111,14 @@ namespace Winify.Searching
             try
             {
                 using (indexReader =
-                       IndexReader.Open(_indexDirectory, true))
+                       DirectoryReader.Open(_indexDirectory))
                 {
-                    if (indexReader.NumDocs() <= 0)
+                    if (indexReader.NumDocs <= 0)
                     {
                         throw new ArgumentException();
                     }
                     var fields = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    var fieldNames = indexReader.GetFieldNames(IndexReader.FieldOption.ALL);
+                    var fieldNames = MultiFields.GetMergedFieldInfos(indexReader).Select(fieldInfo => fieldInfo.Name);
                     fields.UnionWith(fieldNames);
                     var propertiesRequest =
                         new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -140,9 +142,9 @@ namespace Winify.Searching
             }
 
             _keywordAnalyzer = new KeywordAnalyzer();
-            _standardAnalyzer = new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_30);
+            _standardAnalyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
             _indexWriter =
-                new IndexWriter(_indexDirectory, _standardAnalyzer, createNew, IndexWriter.MaxFieldLength.UNLIMITED);
+                new IndexWriter(_indexDirectory, new IndexWriterConfig(LuceneVersion.LUCENE_48, _standardAnalyzer) { OpenMode = createNew ? OpenMode.CREATE : OpenMode.APPEND, MergeScheduler = new LoggingConcurrentMergeScheduler() });
             IndexWriterIsCoherent = true;
         }
 
@@ -268,7 +270,7 @@ namespace Winify.Searching
                 if (!IndexWriterIsCoherent || _indexWriter == null) 
                     return; 
                 _indexWriter.Commit();
-                _indexWriter.Optimize();
+                _indexWriter.ForceMerge(1);
             }
             catch (Exception e)
             {
@@ -429,9 +431,9 @@ namespace Winify.Searching
                 // Verify the index is readable; drop it fully if corrupt
                 try
                 {
-                    using (var indexReader = IndexReader.Open(_indexDirectory, true))
+                    using (var indexReader = DirectoryReader.Open(_indexDirectory))
                     {
-                        if (indexReader.NumDocs() <= 0)
+                        if (indexReader.NumDocs <= 0)
                         {
                             createNew = true;
                         }
@@ -440,12 +442,12 @@ namespace Winify.Searching
                             try
                             {
                                 var checkIndex = new CheckIndex(_indexDirectory);
-                                var status = checkIndex.CheckIndex_Renamed_Method();
-                                if (status?.segmentInfos != null && status.segmentInfos.Any(s =>
-                                    s.fieldNormStatus?.error != null ||
-                                    s.termIndexStatus?.error != null ||
-                                    s.storedFieldStatus?.error != null ||
-                                    s.termVectorStatus?.error != null))
+                                var status = checkIndex.DoCheckIndex();
+                                if (status?.SegmentInfos != null && status.SegmentInfos.Any(s =>
+                                    s.FieldNormStatus?.Error != null ||
+                                    s.TermIndexStatus?.Error != null ||
+                                    s.StoredFieldStatus?.Error != null ||
+                                    s.TermVectorStatus?.Error != null))
                                 {
                                     Log.Warning("CheckIndex reported corrupt segments; recreating index");
                                     createNew = true;
@@ -467,8 +469,8 @@ namespace Winify.Searching
 
                 try
                 {
-                    _indexWriter = new IndexWriter(_indexDirectory, _standardAnalyzer, createNew,
-                        IndexWriter.MaxFieldLength.UNLIMITED);
+                    _indexWriter = new IndexWriter(_indexDirectory, new IndexWriterConfig(LuceneVersion.LUCENE_48, _standardAnalyzer)
+                        { OpenMode = createNew ? OpenMode.CREATE : OpenMode.APPEND, MergeScheduler = new LoggingConcurrentMergeScheduler() });
                 }
                 catch (Exception e)
                 {
@@ -481,9 +483,9 @@ namespace Winify.Searching
                 // Sanity check: the writer must hand back a readable reader
                 try
                 {
-                    using (var readOnlyReader = _indexWriter.GetReader())
+                    using (var readOnlyReader = DirectoryReader.Open(_indexWriter, true))
                     {
-                        var count = readOnlyReader.NumDocs();
+                        var count = readOnlyReader.NumDocs;
                         IndexWriterIsCoherent = true;
                         success = true;
                         Log.Information("Index rebuilt; {Count} documents readable", count);
@@ -1165,7 +1167,7 @@ namespace Winify.Searching
                     return false;
                 }
 
-                using (var indexReader = _indexWriter.GetReader())
+                using (var indexReader = DirectoryReader.Open(_indexWriter, true))
                 {
                     var searcher = new IndexSearcher(indexReader);
                     var documentId = $"{gotifyConnection.Server.Name}/{gotifyApplication.Id}/{gotifyMessageIncoming.Id}";
@@ -1207,7 +1209,7 @@ namespace Winify.Searching
         {
             yield break;
         }
-        maybeIndexReader = _indexWriter.GetReader();
+        maybeIndexReader = DirectoryReader.Open(_indexWriter, true);
     }
     finally
     {
@@ -1220,7 +1222,7 @@ namespace Winify.Searching
     using IndexReader indexReader = maybeIndexReader;
     var searcher = new IndexSearcher(indexReader);
     var query = new BooleanQuery();
-    var queryParser = new QueryParser(Lucene.Net.Util.Version.LUCENE_30, Constants.FIELDS.DATA, _standardAnalyzer);
+    var queryParser = new QueryParser(LuceneVersion.LUCENE_48, Constants.FIELDS.DATA, _standardAnalyzer);
     foreach (var word in _luceneWordSplitRegex.Matches(text))
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -1234,12 +1236,12 @@ namespace Winify.Searching
 
     if (!string.IsNullOrEmpty(server) && server != "All")
     {
-        var subQuery = new QueryParser(Lucene.Net.Util.Version.LUCENE_30, Constants.FIELDS.SERVER, _keywordAnalyzer)
+        var subQuery = new QueryParser(LuceneVersion.LUCENE_48, Constants.FIELDS.SERVER, _keywordAnalyzer)
             .Parse(QueryParser.Escape(server));
         query.Add(subQuery, Occur.MUST);
     }
 
-    var sort = new Sort(new SortField(Constants.FIELDS.DATE, SortField.LONG, true));
+    var sort = new Sort(new SortField(Constants.FIELDS.DATE, SortFieldType.INT64, true));
     var docs = searcher.Search(query, null, count, sort);
     foreach (var top in docs.ScoreDocs.Select(top => top.Doc))
     {

@@ -1,6 +1,6 @@
 using System;
-using Announcements;
-using Servers;
+using Winify.Announcements;
+using Winify.Servers;
 
 namespace Winify.Settings
 {
