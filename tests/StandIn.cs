@@ -16,7 +16,7 @@ namespace Winify.Tests
     /// </summary>
     public sealed class StandIn : IDisposable
     {
-        public static readonly string SampleData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-data.json");
+        public static readonly string SampleData = Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location), "sample-data.json");
 
         readonly GotifyServer.GotifyServer _server;
 
