@@ -64,13 +64,10 @@ namespace Jot
         /// </summary>
         public TrackingConfiguration<T> Properties<TProjection>(Expression<Func<T, TProjection>> projection)
         {
-            var arguments = projection.Body is NewExpression newExpression
+            IEnumerable<Expression> arguments = projection.Body is NewExpression newExpression
                 ? newExpression.Arguments
-                : new[] { projection.Body }.ToList().AsReadOnly();
-            foreach (var member in arguments.OfType<MemberExpression>().Select(m => m.Member).OfType<PropertyInfo>())
-            {
-                _properties.Add(member);
-            }
+                : new[] { projection.Body };
+            _properties.AddRange(arguments.OfType<MemberExpression>().Select(m => m.Member).OfType<PropertyInfo>());
 
             return this;
         }
