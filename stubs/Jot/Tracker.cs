@@ -14,11 +14,8 @@ namespace Jot
     {
         readonly List<ITrackingConfiguration> _configurations = new List<ITrackingConfiguration>();
 
-        public Tracker() : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jot")) { }
-
-        public Tracker(string storeFolder) => StoreFolder = storeFolder;
-
-        public string StoreFolder { get; }
+        internal string StoreFolder { get; } =
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jot");
 
         public TrackingConfiguration<T> Configure<T>()
         {
