@@ -98,6 +98,7 @@ namespace Winify.Tests
             var applications = new ConcurrentBag<GotifyApplication> { new GotifyApplication { Id = 99 }, new GotifyApplication { Id = 3 } };
             var progress = new ListProgress<(GotifyConnection, GotifyApplication, GotifyMessageIncoming)>();
             Assert.Equal(new[] { 5 }, await Ids(_connection.RetrieveMessagesBetweenDates(applications, Now, Then, progress, CancellationToken.None)));
+            Assert.Equal(new[] { 5 }, await Ids(_connection.RetrieveMessagesBetweenDates(applications, Now, Then, CancellationToken.None)));
         }
 
         [Fact]

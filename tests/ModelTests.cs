@@ -23,6 +23,8 @@ namespace Winify.Tests
 
             Assert.Equal("CheckHealth", (string)json["Name"]);
             Assert.Equal(("green", "orange"), ((string)json["Health"]["Database"], (string)json["Health"]["Health"]));
+            var health = ((IoT.Actions.Replies.CheckHealth)JsonConvert.DeserializeObject<Reply>(json.ToString())).Health;
+            Assert.Equal(("green", "orange"), (health.Database, health.Health));
         }
 
         [Fact]
@@ -72,6 +74,11 @@ namespace Winify.Tests
             Assert.True(list.Remove(2));
             Assert.False(list.Remove(9));
             Assert.Equal(new[] { 1, 3, 2 }, list);
+            foreach (var item in list)
+            {
+                list.Add(item);
+            }
+            Assert.Equal(new[] { 1, 3, 2, 1, 3, 2 }, list);
         }
 
         [Fact]

@@ -104,7 +104,7 @@ namespace Winify.Tests
         [Fact]
         public async Task SearchMatchesEveryWordFiltersByServerAndSortsNewestFirst()
         {
-            var mirror = _standIn.Connect(name: "mirror");
+            var mirror = _standIn.Connect(name: "mirror site");
             _connections.Add(mirror);
             await IndexAll(_connection);
             var progress = new ListProgress<(GotifyConnection, int, int)>();
@@ -116,7 +116,7 @@ namespace Winify.Tests
             Assert.Empty(await Search("All", "of an"));
 
             await IndexAll(mirror);
-            Assert.Equal(new[] { "mirror" }, (await Search("mirror", "certificate")).Select(hit => hit.server));
+            Assert.Equal(new[] { "mirror site" }, (await Search("mirror site", "certificate")).Select(hit => hit.server));
             Assert.Equal(2, (await Search("All", "certificate")).Length);
         }
 

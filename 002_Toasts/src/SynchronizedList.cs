@@ -6,7 +6,7 @@ namespace Toasts
   {
     private readonly IList<T> list = new List<T>();
     /// <summary>
-    /// Add, Prepend and Remove all lock on this one object.
+    /// Add, Prepend, Remove and the enumerator's copy all lock on this one object.
     /// </summary>
     private readonly object _syncLock = new object();
 
@@ -18,9 +18,15 @@ namespace Toasts
       }
     }
 
+    /// <summary>
+    /// Enumerates a copy taken under the lock, so others may change the list meanwhile.
+    /// </summary>
     public IEnumerator<T> GetEnumerator()
     {
-      return this.list.GetEnumerator();
+      lock (_syncLock)
+      {
+        return new List<T>(this.list).GetEnumerator();
+      }
     }
 
     public void Prepend(T item)
@@ -44,7 +50,7 @@ namespace Toasts
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
     {
-      return this.list.GetEnumerator();
+      return GetEnumerator();
     }
   }
 }

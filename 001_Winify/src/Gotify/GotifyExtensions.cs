@@ -108,6 +108,9 @@ namespace Winify.Gotify
             {
                 GotifyApplication gotifyApplication = await gotifyConnection.RetrieveGotifyApplication(gotifyApplicationWithoutImage, cancellationToken);
 
+                if (gotifyApplication == null)
+                    continue;
+
                 await foreach (var message in gotifyConnection.RetrieveGotifyApplicationMessages(gotifyApplication.Id, cancellationToken, 100, 0))
                 {
                     DateTime iso8601Date = TimeZoneInfo.ConvertTimeToUtc(message.Date);

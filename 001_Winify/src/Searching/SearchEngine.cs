@@ -180,7 +180,7 @@ namespace Winify.Searching
             
             try
             {
-                _indexGate.Wait(TimeSpan.FromSeconds(5));
+                _indexGate.Wait();
             }
             catch { /* ignore */ }
             finally
@@ -207,6 +207,15 @@ namespace Winify.Searching
                     _indexDirectory.Dispose();
                     _indexDirectory = null;
                 }
+
+                // Taken so that no OCR is running on the engine while it is disposed.
+                _tesseractSemaphoreSlim.Wait();
+                if (_tesseractEngine != null)
+                {
+                    _tesseractEngine.Dispose();
+                    _tesseractEngine = null;
+                }
+                _tesseractSemaphoreSlim.Release();
 
                 if (_httpClient != null)
                 {
@@ -343,7 +352,8 @@ namespace Winify.Searching
                 if (IndexWriterIsCoherent)
                 {
                     Log.Debug("Index already coherent; skipping rebuild");
-                    return; // success stays false (no rebuild happened, but nothing to retry)
+                    success = true; // no rebuild happened, and nothing to retry
+                    return;
                 }
 
                 if (cancellationToken.IsCancellationRequested)
@@ -718,7 +728,8 @@ namespace Winify.Searching
             {
                 return Environment.TickCount - (int) lastInputInfo.dwTime;
             }
-            return GetLastInputTimeMilliseconds();
+            // A failed query counts as fresh input, so indexing waits and asks again.
+            return 0;
         }
 
         private BufferBlock<GotifyConnection> _indexServerMessagesBufferBlock;
@@ -868,8 +879,7 @@ namespace Winify.Searching
                     {
                         using (var httpResponseMessage = await _httpClient.GetAsync(source, cancellationToken))
                         {
-                            if (!httpResponseMessage.IsSuccessStatusCode &&
-                                httpResponseMessage.StatusCode == HttpStatusCode.NotFound)
+                            if (!httpResponseMessage.IsSuccessStatusCode)
                             {
                                 Log.Warning("Could not retrieve image from " + source + ".");
                                 return null;
@@ -1236,8 +1246,7 @@ namespace Winify.Searching
 
     if (!string.IsNullOrEmpty(server) && server != "All")
     {
-        var subQuery = new QueryParser(LuceneVersion.LUCENE_48, Constants.FIELDS.SERVER, _keywordAnalyzer)
-            .Parse(QueryParser.Escape(server));
+        var subQuery = new TermQuery(new Term(Constants.FIELDS.SERVER, server));
         query.Add(subQuery, Occur.MUST);
     }
 

@@ -74,13 +74,13 @@ namespace Winify.Utilities
         }
 
         /// <summary>
-        /// The icon wraps an HICON made from the bitmap; the bitmap itself is never disposed here.
+        /// The icon wraps an HICON made from the bitmap; the bitmap is disposed once the HICON exists.
         /// </summary>
         public static async Task<Icon> CreateIconFromResource(string resource)
         {
             using (MemoryStream ms = new MemoryStream(await LoadResource(resource)))
+            using (var iconBasedBmp = Image.FromStream(ms))
             {
-                var iconBasedBmp = Image.FromStream(ms);
                 var iconBmp = (Bitmap)iconBasedBmp;
                 return Icon.FromHandle(iconBmp.GetHicon());
             }

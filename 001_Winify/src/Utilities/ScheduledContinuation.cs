@@ -16,7 +16,10 @@ namespace Winify.Utilities
         /// Cleared by the continuation and set by Schedule, on different threads, without any lock.
         /// </summary>
         private bool _running;
-        public bool IsRunning => _running;
+        /// <summary>
+        /// A cancelled continuation never clears the flag, so cancellation and disposal count too.
+        /// </summary>
+        public bool IsRunning => _running && _cancellationTokenSource?.IsCancellationRequested == false;
 
         /// <summary>
         /// Cancels any pending action; the instance can still be scheduled again afterwards.
@@ -57,6 +60,10 @@ namespace Winify.Utilities
                 _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             }
 
+            // Set before the continuation is attached, which with a zero delay may already clear it.
+            _running = true;
+            // The action is started with this source's token, whatever the field holds by then.
+            var token = _cancellationTokenSource.Token;
             // If the external token is cancelled, neither the delay nor the continuation runs.
             _task = Task.Delay(delay, _cancellationTokenSource.Token).ContinueWith(_ =>
             {
@@ -64,7 +71,7 @@ namespace Winify.Utilities
                 {
                     // StartNew only queues the action, so exceptions thrown by execute are not
                     // caught here.
-                    Task.Factory.StartNew(execute, _cancellationTokenSource.Token, TaskCreationOptions.None, taskScheduler);
+                    Task.Factory.StartNew(execute, token, TaskCreationOptions.None, taskScheduler);
                 }
                 catch (Exception e) when (e is ObjectDisposedException || e is OperationCanceledException)
                 {
@@ -77,10 +84,6 @@ namespace Winify.Utilities
                     _running = false;
                 }
             }, _cancellationTokenSource.Token);
-
-            // Set after the continuation is attached; with a zero delay the continuation may
-            // already have cleared it.
-            _running = true;
         }
 
         /// <summary>
@@ -104,6 +107,7 @@ namespace Winify.Utilities
                 _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             }
 
+            _running = true;
             _task = Task.Delay(delay, _cancellationTokenSource.Token).ContinueWith(_ =>
             {
                 try
@@ -121,8 +125,6 @@ namespace Winify.Utilities
                     _running = false;
                 }
             }, _cancellationTokenSource.Token);
-
-            _running = true;
         }
 
         /// <summary>
@@ -146,6 +148,7 @@ namespace Winify.Utilities
                 _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             }
 
+            _running = true;
             _task = Task.Delay(delay, _cancellationTokenSource.Token).ContinueWith(_ =>
             {
                 try
@@ -161,8 +164,6 @@ namespace Winify.Utilities
                     _running = false;
                 }
             }, _cancellationTokenSource.Token);
-
-            _running = true;
         }
 
         /// <summary>
@@ -186,11 +187,14 @@ namespace Winify.Utilities
                 _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             }
 
+            _running = true;
+            // The action is started with this source's token, whatever the field holds by then.
+            var token = _cancellationTokenSource.Token;
             _task = Task.Delay(delay, _cancellationTokenSource.Token).ContinueWith(_ =>
             {
                 try
                 {
-                    Task.Factory.StartNew(()=> { execute(obj1); }, _cancellationTokenSource.Token, TaskCreationOptions.None, taskScheduler);
+                    Task.Factory.StartNew(()=> { execute(obj1); }, token, TaskCreationOptions.None, taskScheduler);
                 }
                 catch (Exception e) when (e is ObjectDisposedException || e is OperationCanceledException)
                 {
@@ -201,8 +205,6 @@ namespace Winify.Utilities
                     _running = false;
                 }
             }, _cancellationTokenSource.Token);
-
-            _running = true;
         }
 
 
@@ -227,6 +229,7 @@ namespace Winify.Utilities
                 _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             }
 
+            _running = true;
             _task = Task.Delay(delay, _cancellationTokenSource.Token).ContinueWith(_ =>
             {
                 try
@@ -242,8 +245,6 @@ namespace Winify.Utilities
                     _running = false;
                 }
             }, _cancellationTokenSource.Token);
-
-            _running = true;
         }
     }
 }

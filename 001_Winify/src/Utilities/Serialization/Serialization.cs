@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 namespace Winify.Utilities.Serialization
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.IO;
     using System.Xml.Schema;
@@ -19,6 +20,17 @@ namespace Winify.Utilities.Serialization
     [PublicAPI]
     public static class Serialization
     {
+        private static readonly ConcurrentDictionary<(Type, string, string), XmlSerializer> XmlSerializers =
+            new ConcurrentDictionary<(Type, string, string), XmlSerializer>();
+
+        /// <summary>
+        /// A serializer made for a root attribute builds and loads an assembly of its own that is
+        /// never unloaded, so one is kept for each type, root name and namespace.
+        /// </summary>
+        private static XmlSerializer GetXmlSerializer<T>(string rootName, string targetNamespace) =>
+            XmlSerializers.GetOrAdd((typeof(T), rootName, targetNamespace), _ =>
+                new XmlSerializer(typeof(T), new XmlRootAttribute(rootName) { Namespace = targetNamespace }));
+
         /// <summary>
         /// Checks the file against the schema while reading it. Every validation event, warnings
         /// included, is collected and returned with either result.
@@ -31,10 +43,7 @@ namespace Winify.Utilities.Serialization
         {
             // The root name and namespace given here must match the document's root element, or
             // Deserialize throws and a failure is returned.
-            var xmlSerializer = new XmlSerializer(typeof(T), new XmlRootAttribute(rootName)
-            {
-                Namespace = targetNamespace
-            });
+            var xmlSerializer = GetXmlSerializer<T>(rootName, targetNamespace);
 
             var validationEventArgs = new List<ValidationEventArgs>();
             void OnValidationEventHandler(object sender, ValidationEventArgs e)
@@ -100,10 +109,7 @@ namespace Winify.Utilities.Serialization
             string rootName,
             CancellationToken cancellationToken)
         {
-            var xmlSerializer = new XmlSerializer(typeof(T), new XmlRootAttribute(rootName)
-            {
-                Namespace = targetNamespace
-            });
+            var xmlSerializer = GetXmlSerializer<T>(rootName, targetNamespace);
 
             var validationEventArgs = new List<ValidationEventArgs>();
             void OnValidationEventHandler(object sender, ValidationEventArgs e)
@@ -162,10 +168,7 @@ namespace Winify.Utilities.Serialization
             string subset,
             CancellationToken cancellationToken)
         {
-            var xmlSerializer = new XmlSerializer(typeof(T), new XmlRootAttribute(name)
-            {
-                Namespace = subset
-            });
+            var xmlSerializer = GetXmlSerializer<T>(name, subset);
 #pragma warning disable CA1031
             try
             {
@@ -225,10 +228,7 @@ namespace Winify.Utilities.Serialization
             string name,
             string subset)
         {
-            var xmlSerializer = new XmlSerializer(typeof(T), new XmlRootAttribute(name)
-            {
-                Namespace = subset
-            });
+            var xmlSerializer = GetXmlSerializer<T>(name, subset);
 #pragma warning disable CA1031
             try
             {
@@ -269,10 +269,7 @@ namespace Winify.Utilities.Serialization
             string subset,
             CancellationToken cancellationToken)
         {
-            var xmlSerializer = new XmlSerializer(typeof(T), new XmlRootAttribute(name)
-            {
-                Namespace = subset
-            });
+            var xmlSerializer = GetXmlSerializer<T>(name, subset);
 #pragma warning disable CA1031
             try
             {
@@ -325,10 +322,7 @@ namespace Winify.Utilities.Serialization
             string subset,
             CancellationToken cancellationToken)
         {
-            var xmlSerializer = new XmlSerializer(typeof(T), new XmlRootAttribute(name)
-            {
-                Namespace = subset
-            });
+            var xmlSerializer = GetXmlSerializer<T>(name, subset);
 #pragma warning disable CA1031
             try
             {

@@ -16,9 +16,9 @@ namespace Winify.IoT.Actions.Replies
     /// <summary>
     /// The health object is stored by reference, so later changes to it show in this reply.
     /// </summary>
-    public CheckHealth(GotifyHealth gotifyHealth)
+    public CheckHealth(GotifyHealth health)
     {
-      Health = gotifyHealth;
+      Health = health;
     }
   }
 }
