@@ -1,7 +1,6 @@
 using HtmlAgilityPack;
 using ImageMagick;
 using Lucene.Net.Analysis;
-using Lucene.Net.Analysis.Core;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
@@ -53,7 +52,6 @@ namespace Winify.Searching
         private TesseractEngine _tesseractEngine;
         private FSDirectory _indexDirectory;
         private IndexWriter _indexWriter;
-        private static KeywordAnalyzer _keywordAnalyzer;
         private static StandardAnalyzer _standardAnalyzer;
         private Winify.Configuration.Configuration _configuration;
         private static HttpClient _httpClient;
@@ -141,7 +139,6 @@ namespace Winify.Searching
                 createNew = true;
             }
 
-            _keywordAnalyzer = new KeywordAnalyzer();
             _standardAnalyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
             _indexWriter =
                 new IndexWriter(_indexDirectory, new IndexWriterConfig(LuceneVersion.LUCENE_48, _standardAnalyzer) { OpenMode = createNew ? OpenMode.CREATE : OpenMode.APPEND, MergeScheduler = new LoggingConcurrentMergeScheduler() });

@@ -65,7 +65,7 @@ namespace Winify.Utilities
             // The action is started with this source's token, whatever the field holds by then.
             var token = _cancellationTokenSource.Token;
             // If the external token is cancelled, neither the delay nor the continuation runs.
-            _task = Task.Delay(delay, _cancellationTokenSource.Token).ContinueWith(_ =>
+            _task = Task.Delay(delay, token).ContinueWith(_ =>
             {
                 try
                 {
@@ -83,7 +83,7 @@ namespace Winify.Utilities
                     // scheduler.
                     _running = false;
                 }
-            }, _cancellationTokenSource.Token);
+            }, token);
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace Winify.Utilities
             _running = true;
             // The action is started with this source's token, whatever the field holds by then.
             var token = _cancellationTokenSource.Token;
-            _task = Task.Delay(delay, _cancellationTokenSource.Token).ContinueWith(_ =>
+            _task = Task.Delay(delay, token).ContinueWith(_ =>
             {
                 try
                 {
@@ -204,7 +204,7 @@ namespace Winify.Utilities
                 {
                     _running = false;
                 }
-            }, _cancellationTokenSource.Token);
+            }, token);
         }
 
 
