@@ -22,12 +22,12 @@ namespace Winify.Gotify
         /// <exception cref="ArgumentException"></exception>
         public static async IAsyncEnumerable<(GotifyConnection, GotifyApplication, GotifyMessageIncoming)> RetrieveMessagesBetweenDates(this GotifyConnection gotifyConnection, ConcurrentBag<GotifyApplication> gotifyApplications, DateTime now, DateTime then, IProgress<(GotifyConnection, GotifyApplication, GotifyMessageIncoming)> progress, [EnumeratorCancellation] CancellationToken cancellationToken)
         {
-            DateTime iso8601now = TimeZoneInfo.ConvertTimeToUtc(now);
-            DateTime iso8601then = TimeZoneInfo.ConvertTimeToUtc(then);
+            DateTime utcNow = TimeZoneInfo.ConvertTimeToUtc(now);
+            DateTime utcThen = TimeZoneInfo.ConvertTimeToUtc(then);
 
             // Equal instants are rejected after UTC conversion. No ordering between now and then
             // is enforced; if then is later than now, no message can fall in the range.
-            if (iso8601now.Equals(iso8601then))
+            if (utcNow.Equals(utcThen))
                 throw new ArgumentException($"Now and then dates have to be different.");
 
             ConcurrentBag<(GotifyConnection, GotifyApplication, GotifyMessageIncoming)> results = new ConcurrentBag<(GotifyConnection, GotifyApplication, GotifyMessageIncoming)>();
@@ -48,9 +48,9 @@ namespace Winify.Gotify
                     // range, so it tracks scanning rather than results.
                     progress.Report((gotifyConnection, gotifyApplication, message));
 
-                    DateTime iso8601Date = TimeZoneInfo.ConvertTimeToUtc(message.Date);
+                    DateTime utcDate = TimeZoneInfo.ConvertTimeToUtc(message.Date);
 
-                    if (iso8601Date > iso8601now || iso8601Date < iso8601then)
+                    if (utcDate > utcNow || utcDate < utcThen)
                     {
                         // Out-of-range messages stop this application's scan only after it has
                         // matched at least one in-range message. Messages newer than "now" are
@@ -95,10 +95,10 @@ namespace Winify.Gotify
         /// <exception cref="ArgumentException"></exception>
         public static async IAsyncEnumerable<(GotifyConnection, GotifyApplication, GotifyMessageIncoming)> RetrieveMessagesBetweenDates(this GotifyConnection gotifyConnection, ConcurrentBag<GotifyApplication> gotifyApplications, DateTime now, DateTime then, [EnumeratorCancellation] CancellationToken cancellationToken)
         {
-            DateTime iso8601now = TimeZoneInfo.ConvertTimeToUtc(now);
-            DateTime iso8601then = TimeZoneInfo.ConvertTimeToUtc(then);
+            DateTime utcNow = TimeZoneInfo.ConvertTimeToUtc(now);
+            DateTime utcThen = TimeZoneInfo.ConvertTimeToUtc(then);
 
-            if (iso8601now.Equals(iso8601then))
+            if (utcNow.Equals(utcThen))
                 throw new ArgumentException($"Now and then dates have to be different.");
 
             ConcurrentBag<(GotifyConnection, GotifyApplication, GotifyMessageIncoming)> results = new ConcurrentBag<(GotifyConnection, GotifyApplication, GotifyMessageIncoming)>();
@@ -113,9 +113,9 @@ namespace Winify.Gotify
 
                 await foreach (var message in gotifyConnection.RetrieveGotifyApplicationMessages(gotifyApplication.Id, cancellationToken, 100, 0))
                 {
-                    DateTime iso8601Date = TimeZoneInfo.ConvertTimeToUtc(message.Date);
+                    DateTime utcDate = TimeZoneInfo.ConvertTimeToUtc(message.Date);
 
-                    if (iso8601Date > iso8601now || iso8601Date < iso8601then)
+                    if (utcDate > utcNow || utcDate < utcThen)
                     {
                         if (results.Any() && foundApplications.Contains(gotifyApplication.Id))
                             break;

@@ -105,11 +105,9 @@ namespace Winify.Searching
 
             _indexDirectory = FSDirectory.Open(Constants.SearchIndexDirectory);
             var createNew = false;
-            IndexReader indexReader;
             try
             {
-                using (indexReader =
-                       DirectoryReader.Open(_indexDirectory))
+                using (var indexReader = DirectoryReader.Open(_indexDirectory))
                 {
                     if (indexReader.NumDocs <= 0)
                     {
@@ -118,16 +116,16 @@ namespace Winify.Searching
                     var fields = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var fieldNames = MultiFields.GetMergedFieldInfos(indexReader).Select(fieldInfo => fieldInfo.Name);
                     fields.UnionWith(fieldNames);
-                    var propertiesRequest =
+                    var knownFields =
                         new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var constantFields = typeof(Constants.FIELDS).GetFields();
-                    foreach (var property in constantFields)
+                    foreach (var constantField in constantFields)
                     {
-                        var fieldName = $"{property.GetValue(null)}";
-                        propertiesRequest.Add(fieldName);
+                        var fieldName = $"{constantField.GetValue(null)}";
+                        knownFields.Add(fieldName);
                     }
 
-                    var overlap = fields.Intersect(propertiesRequest);
+                    var overlap = fields.Intersect(knownFields);
                     if (overlap.Count() != fields.Count)
                     {
                         throw new ArgumentException();
@@ -758,7 +756,6 @@ namespace Winify.Searching
             GotifyApplication gotifyApplication, GotifyMessageIncoming gotifyMessageIncoming,
             [EnumeratorCancellation] CancellationToken cancellationToken)
         {
-            Func<string?, IEnumerable<HtmlNode>> enumerateImgNodes = node => GetImageNodes(node, cancellationToken);
             var imageLinkerBufferBlock = new BufferBlock<string>(new DataflowBlockOptions
             {
                 CancellationToken = cancellationToken
@@ -768,16 +765,14 @@ namespace Winify.Searching
                 CancellationToken = cancellationToken
             });
                var imageNodeTransformManyBlock =
-                new TransformManyBlock<string?, HtmlNode>(node =>
-                        node != null ? enumerateImgNodes(node) : Enumerable.Empty<HtmlNode>(),
+                new TransformManyBlock<string?, HtmlNode>(html =>
+                        html != null ? GetImageNodes(html, cancellationToken) : Enumerable.Empty<HtmlNode>(),
                     new ExecutionDataflowBlockOptions
                     {
                         EnsureOrdered = true,
                         CancellationToken = cancellationToken
                     });
-            Func<HtmlNode, Task<string>> getImageText = async node =>
-                await GetImageText(node, cancellationToken);
-            var imageNodeTransformBlock = new TransformBlock<HtmlNode, string>(getImageText,
+            var imageNodeTransformBlock = new TransformBlock<HtmlNode, string>(node => GetImageText(node, cancellationToken),
                 new ExecutionDataflowBlockOptions
                 {
                     EnsureOrdered = true,
@@ -1119,8 +1114,8 @@ namespace Winify.Searching
             var documentId =
                 $"{gotifyConnection.Server.Name}/{gotifyMessageIncoming.AppId}/{gotifyMessageIncoming.Id}";
             var document = new Document();
-            var imageText = string.Join(" ", completeMessageText);
-            document.Add(new Field(Constants.FIELDS.DATA, imageText, Field.Store.YES, Field.Index.ANALYZED));
+            var messageText = string.Join(" ", completeMessageText);
+            document.Add(new Field(Constants.FIELDS.DATA, messageText, Field.Store.YES, Field.Index.ANALYZED));
             document.Add(new Field(Constants.FIELDS.SERVER, gotifyConnection.Server.Name ?? "", Field.Store.YES,
                 Field.Index.NOT_ANALYZED));
             document.Add(new Field(Constants.FIELDS.APPLICATION, $"{gotifyApplication.Id}", Field.Store.YES,

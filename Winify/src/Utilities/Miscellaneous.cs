@@ -79,9 +79,8 @@ namespace Winify.Utilities
         public static async Task<Icon> CreateIconFromResource(string resource)
         {
             using (MemoryStream ms = new MemoryStream(await LoadResource(resource)))
-            using (var iconBasedBmp = Image.FromStream(ms))
+            using (var iconBmp = (Bitmap)Image.FromStream(ms))
             {
-                var iconBmp = (Bitmap)iconBasedBmp;
                 return Icon.FromHandle(iconBmp.GetHicon());
             }
         }

@@ -128,9 +128,9 @@ namespace Winify.Utilities
         }
 
         /// <summary>
-        /// Passes obj1 to the action, captured when Schedule is called.
+        /// Passes argument to the action, captured when Schedule is called.
         /// </summary>
-        public void Schedule<T>(TimeSpan delay, T obj1, Action<T> execute, CancellationToken cancellationToken)
+        public void Schedule<T>(TimeSpan delay, T argument, Action<T> execute, CancellationToken cancellationToken)
         {
             try
             {
@@ -153,7 +153,7 @@ namespace Winify.Utilities
             {
                 try
                 {
-                    execute(obj1);
+                    execute(argument);
                 }
                 catch (Exception e) when (e is ObjectDisposedException || e is OperationCanceledException)
                 {
@@ -167,9 +167,9 @@ namespace Winify.Utilities
         }
 
         /// <summary>
-        /// Like the scheduler overload above, with obj1 captured for the action.
+        /// Like the scheduler overload above, with argument captured for the action.
         /// </summary>
-        public void Schedule<T>(TimeSpan delay, T obj1, Action<T> execute, TaskScheduler taskScheduler, CancellationToken cancellationToken)
+        public void Schedule<T>(TimeSpan delay, T argument, Action<T> execute, TaskScheduler taskScheduler, CancellationToken cancellationToken)
         {
             try
             {
@@ -194,7 +194,7 @@ namespace Winify.Utilities
             {
                 try
                 {
-                    Task.Factory.StartNew(()=> { execute(obj1); }, token, TaskCreationOptions.None, taskScheduler);
+                    Task.Factory.StartNew(()=> { execute(argument); }, token, TaskCreationOptions.None, taskScheduler);
                 }
                 catch (Exception e) when (e is ObjectDisposedException || e is OperationCanceledException)
                 {

@@ -37,7 +37,7 @@ namespace Winify.Utilities.Serialization
         /// </summary>
         public static SerializationState Deserialize<T>(string file,
             string targetNamespace,
-            string schemeUri,
+            string schemaUri,
             string rootName,
             CancellationToken cancellationToken)
         {
@@ -67,7 +67,7 @@ namespace Winify.Utilities.Serialization
             settings.ValidationEventHandler += OnValidationEventHandler;
             // This runs before the try, so a schema that cannot be loaded throws to the caller
             // rather than producing a SerializationFailure.
-            settings.Schemas.Add(targetNamespace, schemeUri);
+            settings.Schemas.Add(targetNamespace, schemaUri);
 
             // Cancellation raised while opening the file is caught here too and comes back as a
             // failure, not as a thrown exception.
@@ -105,7 +105,7 @@ namespace Winify.Utilities.Serialization
         /// </summary>
         public static async Task<SerializationState> DeserializeAsync<T>(string file,
             string targetNamespace,
-            string schemeUri,
+            string schemaUri,
             string rootName,
             CancellationToken cancellationToken)
         {
@@ -129,7 +129,7 @@ namespace Winify.Utilities.Serialization
                 Schemas = new XmlSchemaSet()
             };
             settings.ValidationEventHandler += OnValidationEventHandler;
-            settings.Schemas.Add(targetNamespace, schemeUri);
+            settings.Schemas.Add(targetNamespace, schemaUri);
 
             try
             {
@@ -162,13 +162,13 @@ namespace Winify.Utilities.Serialization
         /// FileMode.Create, only after serialization has succeeded, so a serializer exception
         /// leaves the existing file unchanged.
         /// </summary>
-        public static SerializationState Serialize<T>(T servers,
+        public static SerializationState Serialize<T>(T value,
             string file,
-            string name,
-            string subset,
+            string rootName,
+            string targetNamespace,
             CancellationToken cancellationToken)
         {
-            var xmlSerializer = GetXmlSerializer<T>(name, subset);
+            var xmlSerializer = GetXmlSerializer<T>(rootName, targetNamespace);
 #pragma warning disable CA1031
             try
             {
@@ -186,9 +186,9 @@ namespace Winify.Utilities.Serialization
 
                     var namespaces = new XmlSerializerNamespaces();
                     // Binds the namespace as the default so elements are written without a prefix.
-                    namespaces.Add(string.Empty, subset);
+                    namespaces.Add(string.Empty, targetNamespace);
 
-                    xmlSerializer.Serialize(xmlWriter, servers, namespaces);
+                    xmlSerializer.Serialize(xmlWriter, value, namespaces);
                     // Without this flush, buffered output would be missing from the memory stream.
                     xmlWriter.Flush();
                 }
@@ -223,12 +223,12 @@ namespace Winify.Utilities.Serialization
         /// The caller owns the stream. It is not disposed and is left positioned after the written
         /// bytes.
         /// </summary>
-        public static SerializationState Serialize<T>(T servers,
+        public static SerializationState Serialize<T>(T value,
             Stream stream,
-            string name,
-            string subset)
+            string rootName,
+            string targetNamespace)
         {
-            var xmlSerializer = GetXmlSerializer<T>(name, subset);
+            var xmlSerializer = GetXmlSerializer<T>(rootName, targetNamespace);
 #pragma warning disable CA1031
             try
             {
@@ -245,9 +245,9 @@ namespace Winify.Utilities.Serialization
                         });
 
                     var namespaces = new XmlSerializerNamespaces();
-                    namespaces.Add(string.Empty, subset);
+                    namespaces.Add(string.Empty, targetNamespace);
 
-                    xmlSerializer.Serialize(xmlWriter, servers, namespaces);
+                    xmlSerializer.Serialize(xmlWriter, value, namespaces);
                     xmlWriter.Flush();
                 }
 
@@ -263,13 +263,13 @@ namespace Winify.Utilities.Serialization
             return new SerializationSuccess<T>();
         }
 
-        public static async Task<SerializationState> SerializeAsync<T>(T servers,
+        public static async Task<SerializationState> SerializeAsync<T>(T value,
             string file,
-            string name,
-            string subset,
+            string rootName,
+            string targetNamespace,
             CancellationToken cancellationToken)
         {
-            var xmlSerializer = GetXmlSerializer<T>(name, subset);
+            var xmlSerializer = GetXmlSerializer<T>(rootName, targetNamespace);
 #pragma warning disable CA1031
             try
             {
@@ -286,9 +286,9 @@ namespace Winify.Utilities.Serialization
                         });
 
                     var namespaces = new XmlSerializerNamespaces();
-                    namespaces.Add(string.Empty, subset);
+                    namespaces.Add(string.Empty, targetNamespace);
 
-                    xmlSerializer.Serialize(xmlWriter, servers, namespaces);
+                    xmlSerializer.Serialize(xmlWriter, value, namespaces);
                     await xmlWriter.FlushAsync();
                 }
 
@@ -316,13 +316,13 @@ namespace Winify.Utilities.Serialization
             return new SerializationSuccess<T>();
         }
 
-        public static async Task<SerializationState> SerializeAsync<T>(T servers,
+        public static async Task<SerializationState> SerializeAsync<T>(T value,
             Stream stream,
-            string name,
-            string subset,
+            string rootName,
+            string targetNamespace,
             CancellationToken cancellationToken)
         {
-            var xmlSerializer = GetXmlSerializer<T>(name, subset);
+            var xmlSerializer = GetXmlSerializer<T>(rootName, targetNamespace);
 #pragma warning disable CA1031
             try
             {
@@ -339,9 +339,9 @@ namespace Winify.Utilities.Serialization
                         });
 
                     var namespaces = new XmlSerializerNamespaces();
-                    namespaces.Add(string.Empty, subset);
+                    namespaces.Add(string.Empty, targetNamespace);
 
-                    xmlSerializer.Serialize(xmlWriter, servers, namespaces);
+                    xmlSerializer.Serialize(xmlWriter, value, namespaces);
                     await xmlWriter.FlushAsync();
                 }
 
